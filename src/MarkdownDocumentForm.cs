@@ -44,7 +44,7 @@ public sealed class MarkdownDocumentForm : SharedFileDocumentForm
     {
         try
         {
-            var text = await File.ReadAllTextAsync(FilePath);
+            var text = await Task.Run(() => File.ReadAllText(FilePath));
             // The Markdown text is normalised to CRLF because a multiline TextBox shows only CRLF
             // as a line break.
             _source.Text = NormalizeNewlines(text);
@@ -416,5 +416,5 @@ public sealed class MarkdownDocumentForm : SharedFileDocumentForm
     }
 
     private static string NormalizeNewlines(string text) =>
-        text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n').Replace("\n", "\r\n", StringComparison.Ordinal);
+        text.Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", "\r\n");
 }
