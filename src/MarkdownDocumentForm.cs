@@ -76,9 +76,12 @@ public sealed class MarkdownDocumentForm : SharedFileDocumentForm
     {
         if (node is XText text)
         {
-            // Text nodes that are only whitespace are dropped. These are mostly the newlines
-            // between block elements, and the \par controls already separate those blocks.
-            if (!string.IsNullOrWhiteSpace(text.Value)) AppendRtfText(rtf, text.Value);
+            // Markdig writes a newline after each <br />, which the "br" case already draws, so
+            // that newline is skipped. Text nodes that are only newlines are dropped. These are
+            // the newlines between block elements, and the \par controls already separate those
+            // blocks. A space between two inline elements is kept.
+            var value = text.PreviousNode is XElement { Name.LocalName: "br" } ? text.Value.TrimStart('\n') : text.Value;
+            if (value.Trim('\n').Length > 0) AppendRtfText(rtf, value);
             return;
         }
         if (node is not XElement element) return;
@@ -125,7 +128,7 @@ public sealed class MarkdownDocumentForm : SharedFileDocumentForm
             case "pre":
                 rtf.Append("\\par\\li240{\\f1\\fs18\\highlight2 ");
                 AppendChildren(rtf, element);
-                rtf.Append("}\\li0\\par ");
+                rtf.Append("}\\par\\li0 ");
                 break;
             case "blockquote":
                 rtf.Append("\\par\\li360\\cf3 ");
@@ -134,7 +137,9 @@ public sealed class MarkdownDocumentForm : SharedFileDocumentForm
                 break;
             case "ul" or "ol":
                 AppendList(rtf, element, element.Name.LocalName == "ol");
-                rtf.Append("\\par ");
+                // The indents are reset after the paragraph mark that ends the last item, so the
+                // item keeps its hanging indent and following content does not inherit it.
+                rtf.Append("\\par\\li0\\fi0 ");
                 break;
             case "li":
                 AppendChildren(rtf, element);
@@ -208,9 +213,6 @@ public sealed class MarkdownDocumentForm : SharedFileDocumentForm
                     AppendMarkdownNode(rtf, child);
                 }
             }
-            // The indents are reset after each item, so nested or following content does not
-            // inherit the list indent.
-            rtf.Append("\\li0\\fi0 ");
         }
     }
 

@@ -15,12 +15,13 @@ public sealed class MarkdownDocumentFormTests : IDisposable
     [Fact]
     public void FormattedTabRendersTheMarkdown()
     {
-        using var form = Open("notes.md", "# Title\n\nSome **bold** and *slanted* words, back\\\\slash and café.\n\nA [link](https://example.com/page) and ![a diagram](d.png).\n");
+        using var form = Open("notes.md", "# Title\n\nSome **bold** and *slanted* words, back\\\\slash and café.\n\nA [link](https://example.com/page) and ![a diagram](d.png).\n\nA **bold** *slanted* pair\nover two lines.\n");
         var preview = Find<RichTextBox>(form).Single();
 
         Assert.Contains("\\b bold\\b0", preview.Rtf);
         Assert.Contains("Some bold and slanted words, back\\slash and café.", preview.Text);
         Assert.Contains("A link (https://example.com/page) and [Image: a diagram].", preview.Text);
+        Assert.Contains("\nA bold slanted pair\nover two lines.\n", preview.Text);
         Assert.Empty(_reports);
     }
 
