@@ -323,7 +323,6 @@ public sealed class MarkdownDocumentForm : SharedFileDocumentForm
             if (!File.Exists(temporaryPath) || new FileInfo(temporaryPath).Length == 0)
                 throw new IOException("Windows did not create the expected PDF file.");
 
-            var generatedPath = temporaryPath ?? throw new InvalidOperationException("The temporary PDF path was not created.");
             var outputPath = Path.Combine(outputFolder, safeName + ".pdf");
             for (var index = 2; ; index++)
             {
@@ -333,7 +332,7 @@ public sealed class MarkdownDocumentForm : SharedFileDocumentForm
                     // IOException filter retries with "name (2).pdf", "name (3).pdf" and so on. An
                     // IOException for any other reason, where the target is absent, leaves the
                     // loop through the outer catch.
-                    File.Move(generatedPath, outputPath);
+                    File.Move(temporaryPath, outputPath);
                     // Clearing the path hands the finished file to the user, so the finally block
                     // no longer deletes it.
                     temporaryPath = null;
